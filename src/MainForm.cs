@@ -385,7 +385,7 @@ public class MainForm : Form
         {
             using OpenFileDialog ofd = new()
             {
-                Filter = "Markdown files (*.md;*.markdown)|*.md;*.markdown|All files (*.*)|*.*",
+                Filter = MarkdownFile.OpenDialogFilter,
                 Multiselect = true,
                 Title = "Open Markdown File"
             };
@@ -955,7 +955,7 @@ public class MainForm : Form
         // at most one tab.
         while (recentlyClosedPaths.Count > 0)
         {
-            string path = recentlyClosedPaths[^1];
+            string path = recentlyClosedPaths[recentlyClosedPaths.Count - 1];
             recentlyClosedPaths.RemoveAt(recentlyClosedPaths.Count - 1);
             if (!File.Exists(path))
             {

@@ -245,6 +245,12 @@ internal static class FileWatchLog
 
     internal static bool Enabled => logPath != null;
 
+    /// <summary>
+    /// ApplicationData/TeltaTra: the default log's folder, where SessionStore keeps the session too.
+    /// </summary>
+    internal static string DefaultFolder =>
+        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "TeltaTra");
+
     private static readonly HashSet<string> paintTraceArmed =
         new(StringComparer.OrdinalIgnoreCase);
 
@@ -252,10 +258,7 @@ internal static class FileWatchLog
     {
         try
         {
-            string defaultPath = Path.Combine(
-                Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
-                "TeltaTra",
-                "filewatch.log");
+            string defaultPath = Path.Combine(DefaultFolder, "filewatch.log");
             string? value = Environment.GetEnvironmentVariable("SALLEMD_FILEWATCH_LOG")?.Trim();
             if (string.IsNullOrWhiteSpace(value)) return defaultPath;
             // Only the listed spellings count; any other value is taken as a log file path,
@@ -345,9 +348,7 @@ internal static class FileWatchLog
             // LastWriteTime is local time, so it is compared with DateTime.Now; output reads like
             // "lastWrite 35 ms ago".
             double ms = (DateTime.Now - info.LastWriteTime).TotalMilliseconds;
-            return string.Create(
-                System.Globalization.CultureInfo.InvariantCulture,
-                $"lastWrite {ms:F0} ms ago");
+            return FormattableString.Invariant($"lastWrite {ms:F0} ms ago");
         }
         catch
         {

@@ -63,15 +63,15 @@ internal sealed class FullScreenController
             : form.RestoreBounds;
         // Converts to CSS pixels using the pre-fullscreen client width: 2400 px at 144 DPI (ratio
         // 1.5), zoom 1.0, gives 2400 / 1.5 × 0.92 = 1472, clamped to 1400.
-        double devicePixelRatio = form.DeviceDpi / 96.0;
+        using Graphics graphics = form.CreateGraphics();
+        double devicePixelRatio = graphics.DpiX / 96.0;
         // A zero zoom factor falls back to 1.0 so the division below cannot divide by zero.
         double pageZoomFactor = tab.WebView.ZoomFactor > 0 ? tab.WebView.ZoomFactor : 1.0;
         int rawFullScreenWidthPx = (int)Math.Round(
             form.ClientSize.Width / devicePixelRatio / pageZoomFactor * FullScreenViewportWidthFraction);
-        fullScreenContentWidthPx = Math.Clamp(
-            rawFullScreenWidthPx,
+        fullScreenContentWidthPx = Math.Max(
             MinFullScreenContentWidthPx,
-            MaxFullScreenContentWidthPx);
+            Math.Min(rawFullScreenWidthPx, MaxFullScreenContentWidthPx));
         ActiveTab = tab;
         // The container is reparented onto the form because the tab strip holding its page is
         // hidden.

@@ -45,7 +45,7 @@ internal static class LocalResourceHost
             string baseFull = Path.GetFullPath(documentDirectory);
             string fullPath = Path.GetFullPath(Path.Combine(baseFull, relative));
             // The trailing separator stops "C:\docs" from accepting "C:\docs-old\a.png".
-            string prefix = baseFull.EndsWith(Path.DirectorySeparatorChar)
+            string prefix = baseFull.EndsWith(Path.DirectorySeparatorChar.ToString())
                 ? baseFull
                 : baseFull + Path.DirectorySeparatorChar;
             return fullPath.StartsWith(prefix, StringComparison.OrdinalIgnoreCase) ? fullPath : null;
