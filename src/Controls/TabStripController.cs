@@ -129,6 +129,13 @@ internal sealed class TabStripController
             return;
         }
 
+        // The press selects the tab first, which can open the changed-on-disk prompt; its dialog
+        // takes the release, so such a press starts no drag.
+        if ((Control.MouseButtons & MouseButtons.Left) == 0)
+        {
+            return;
+        }
+
         dragSourceIndex = index;
         IsDraggingTab = true;
         // Captured, so the release comes back here even off the strip.

@@ -27,6 +27,7 @@ public class WebView2 : Control
             Multiline = true,
             ReadOnly = true,
             ScrollBars = ScrollBars.Both,
+            WordWrap = false,
             BorderStyle = BorderStyle.None,
             Dock = DockStyle.Fill,
             MaxLength = 0,
@@ -105,6 +106,8 @@ public class WebView2 : Control
     {
         base.OnGotFocus(e);
         page.Focus();
+        // Mono selects all of a text box's text as it takes the focus; a page does not.
+        page.Select(0, 0);
     }
 
     private void ApplyColors()
