@@ -461,9 +461,12 @@ public class MainForm : Form
 
     private void CreateTabForFile(string path)
     {
+        // Looked up before the tab is added: selecting the new tab saves the session, which first
+        // records the new tab's defaults under its path.
+        documentViews.TryGetValue(path, out DocumentViewState? viewState);
         DocumentTab tab = tabs.Add(path, Path.GetFileName(path), PageBackColor);
 
-        if (documentViews.TryGetValue(path, out DocumentViewState? viewState))
+        if (viewState != null)
         {
             tab.ScrollY = viewState.ScrollY;
             // A stored zoom of 0 or below is treated as 1.0.

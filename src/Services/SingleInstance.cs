@@ -94,7 +94,11 @@ internal sealed class SingleInstance : IDisposable
             {
                 using NamedPipeServerStream server = new(
                     PipeName, PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
-                await server.WaitForConnectionAsync(cancellation).ConfigureAwait(false);
+                // Disposing the pipe is what ends a wait under Mono, which ignores the token.
+                using (cancellation.Register(server.Dispose))
+                {
+                    await server.WaitForConnectionAsync(cancellation).ConfigureAwait(false);
+                }
 
                 BinaryReader reader = new(server);
                 int count = reader.ReadInt32();
