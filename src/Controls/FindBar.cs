@@ -8,9 +8,9 @@ internal sealed class FindBar : FlowLayoutPanel
 {
     private readonly TextBox queryBox = new() { Width = 240, Margin = new Padding(3, 5, 6, 3) };
     private readonly Label countLabel = new() { AutoSize = false, Width = 90, Height = 26, TextAlign = ContentAlignment.MiddleLeft };
-    private readonly Button previousButton = NewButton("\u2191", "Previous (Shift+F3)");
-    private readonly Button nextButton = NewButton("\u2193", "Next (F3)");
-    private readonly Button closeButton = NewButton("\u2715", "Close (Esc)");
+    private readonly Button previousButton = NewButton("\u2191");
+    private readonly Button nextButton = NewButton("\u2193");
+    private readonly Button closeButton = NewButton("\u2715");
     private readonly ToolTip toolTip = new();
 
     public FindBar()
@@ -34,10 +34,9 @@ internal sealed class FindBar : FlowLayoutPanel
         nextButton.Click += (_, _) => NextRequested?.Invoke(this, EventArgs.Empty);
         closeButton.Click += (_, _) => CloseRequested?.Invoke(this, EventArgs.Empty);
 
-        foreach (Button button in new[] { previousButton, nextButton, closeButton })
-        {
-            toolTip.SetToolTip(button, (string)button.Tag);
-        }
+        toolTip.SetToolTip(previousButton, "Previous (Shift+F3)");
+        toolTip.SetToolTip(nextButton, "Next (F3)");
+        toolTip.SetToolTip(closeButton, "Close (Esc)");
 
         Controls.AddRange(new Control[] { queryBox, countLabel, previousButton, nextButton, closeButton });
     }
@@ -75,10 +74,9 @@ internal sealed class FindBar : FlowLayoutPanel
         }
     }
 
-    private static Button NewButton(string glyph, string toolTip) => new()
+    private static Button NewButton(string glyph) => new()
     {
         Text = glyph,
-        Tag = toolTip,
         Width = 30,
         Height = 26,
         FlatStyle = FlatStyle.Flat,

@@ -112,12 +112,13 @@ internal sealed class SingleInstance : IDisposable
                 server.WriteByte(Acknowledged);
                 server.Flush();
             }
-            catch (OperationCanceledException)
-            {
-                return;
-            }
             catch (Exception ex)
             {
+                if (cancellation.IsCancellationRequested)
+                {
+                    return;
+                }
+
                 // A copy that went away mid-message; listen for the next one.
                 FileWatchLog.Write($"single instance: {ex.Message}");
             }

@@ -12,6 +12,13 @@ public class TabTests
         return names.Select(n => Path.Combine(folder, n)).ToArray();
     }
 
+    private static TabList TabListIn(Form host)
+    {
+        TabControl tabControl = new();
+        host.Controls.Add(tabControl);
+        return new TabList(tabControl);
+    }
+
     private static string ActiveName(MainForm form) => Path.GetFileName(Ui.Tabs(form).Active!.FilePath);
 
     [Fact]
@@ -73,9 +80,7 @@ public class TabTests
     public void TabListFindsFilesIgnoringCaseButNeverDroppedContent()
     {
         using Form host = new();
-        TabControl tabControl = new();
-        host.Controls.Add(tabControl);
-        TabList tabs = new(tabControl);
+        TabList tabs = TabListIn(host);
         DocumentTab file = tabs.Add("/docs/Notes.md", "Notes.md", Color.White);
         DocumentTab dropped = tabs.Add("dropped.md", "dropped.md", Color.White);
         dropped.DroppedContent = "# dropped";
@@ -91,9 +96,7 @@ public class TabTests
     public void TabListMoveKeepsTheMovedTabActive()
     {
         using Form host = new();
-        TabControl tabControl = new();
-        host.Controls.Add(tabControl);
-        TabList tabs = new(tabControl);
+        TabList tabs = TabListIn(host);
         DocumentTab a = tabs.Add("a.md", "a.md", Color.White);
         DocumentTab b = tabs.Add("b.md", "b.md", Color.White);
         DocumentTab c = tabs.Add("c.md", "c.md", Color.White);
