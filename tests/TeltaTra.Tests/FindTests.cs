@@ -32,6 +32,28 @@ public class FindTests
     }
 
     [Fact]
+    public void AReloadSearchesAgainOnlyWhileTheBarIsVisible()
+    {
+        string folder = Ui.MarkdownFolder("a.md");
+        using MainForm form = Ui.Start(new[] { Path.Combine(folder, "a.md") });
+        Ui.Shortcut(form, Keys.Control | Keys.F);
+        FindBar bar = Ui.Tabs(form).Active!.FindBar!;
+        bar.Controls.OfType<TextBox>().Single().Text = "a";
+        Label count = bar.Controls.OfType<Label>().Single();
+
+        count.Text = "stale";
+        Ui.Shortcut(form, Keys.F5);
+        Ui.PumpUntil(() => count.Text == "No results");
+
+        Ui.Shortcut(form, Keys.Escape);
+        count.Text = "stale";
+        Ui.Shortcut(form, Keys.F5);
+        Ui.Pump(500);
+        Assert.Equal("stale", count.Text);
+        form.Close();
+    }
+
+    [Fact]
     public void TheScriptsAnswerReadsAsCountAndCurrentAndNullAsNoHits()
     {
         Assert.Equal((12, 3), FindBarController.ParseResult("{\"count\":12,\"current\":3}"));
