@@ -9,8 +9,7 @@ public class FindTests
     [Fact]
     public void CtrlFShowsTheBarThatSearchesAsYouTypeAndEscHidesIt()
     {
-        string folder = Ui.MarkdownFolder("a.md");
-        using MainForm form = Ui.Start(new[] { Path.Combine(folder, "a.md") });
+        using MainForm form = Ui.Start(Ui.MarkdownFiles("a.md"));
         DocumentTab tab = Ui.Tabs(form).Active!;
         Assert.False(Ui.Shortcut(form, Keys.F3));
 
@@ -34,8 +33,7 @@ public class FindTests
     [Fact]
     public void AReloadSearchesAgainOnlyWhileTheBarIsVisible()
     {
-        string folder = Ui.MarkdownFolder("a.md");
-        using MainForm form = Ui.Start(new[] { Path.Combine(folder, "a.md") });
+        using MainForm form = Ui.Start(Ui.MarkdownFiles("a.md"));
         Ui.Shortcut(form, Keys.Control | Keys.F);
         FindBar bar = Ui.Tabs(form).Active!.FindBar!;
         bar.Controls.OfType<TextBox>().Single().Text = "a";

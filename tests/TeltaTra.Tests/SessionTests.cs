@@ -9,8 +9,7 @@ public class SessionTests
     [Fact]
     public void ASessionSavedOnClosingIsRestoredByTheNextWindow()
     {
-        string folder = Ui.MarkdownFolder("a.md", "b.md");
-        string[] files = { Path.Combine(folder, "a.md"), Path.Combine(folder, "b.md") };
+        string[] files = Ui.MarkdownFiles("a.md", "b.md");
         using (MainForm first = Ui.Start(files))
         {
             Ui.Field<ToolStripButton>(first, "btnDarkMode").PerformClick();

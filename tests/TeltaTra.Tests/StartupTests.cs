@@ -5,11 +5,11 @@ public class StartupTests
     [Fact]
     public void StartWithAFileOpensOneTabShowingItsHeading()
     {
-        string folder = Ui.MarkdownFolder("notes.md");
-        using MainForm form = Ui.Start(new[] { Path.Combine(folder, "notes.md") });
+        string[] files = Ui.MarkdownFiles("notes.md");
+        using MainForm form = Ui.Start(files);
 
         Models.DocumentTab tab = Assert.Single(Ui.Tabs(form).All);
-        Assert.Equal(Path.Combine(folder, "notes.md"), tab.FilePath);
+        Assert.Equal(files[0], tab.FilePath);
         Assert.Contains(">notes.md</h1>", Ui.PageText(tab));
         form.Close();
     }

@@ -6,12 +6,6 @@ using TeltaTra.Services;
 
 public class TabTests
 {
-    private static string[] Files(params string[] names)
-    {
-        string folder = Ui.MarkdownFolder(names);
-        return names.Select(n => Path.Combine(folder, n)).ToArray();
-    }
-
     private static TabList TabListIn(Form host)
     {
         TabControl tabControl = new();
@@ -24,7 +18,7 @@ public class TabTests
     [Fact]
     public void ShortcutsSwitchTabsWrappingAroundAndByNumber()
     {
-        using MainForm form = Ui.Start(Files("a.md", "b.md", "c.md"));
+        using MainForm form = Ui.Start(Ui.MarkdownFiles("a.md", "b.md", "c.md"));
         Assert.Equal("c.md", ActiveName(form));
 
         Assert.True(Ui.Shortcut(form, Keys.Control | Keys.PageDown));
@@ -43,7 +37,7 @@ public class TabTests
     [Fact]
     public void ClosedTabsReopenNewestFirstAndTheNeighbourShows()
     {
-        using MainForm form = Ui.Start(Files("a.md", "b.md", "c.md"));
+        using MainForm form = Ui.Start(Ui.MarkdownFiles("a.md", "b.md", "c.md"));
         Ui.Shortcut(form, Keys.Control | Keys.D2);
 
         Assert.True(Ui.Shortcut(form, Keys.Control | Keys.W));
@@ -66,7 +60,7 @@ public class TabTests
     [Fact]
     public void DraggingAHeaderOntoAnotherMovesIt()
     {
-        using MainForm form = Ui.Start(Files("a.md", "b.md", "c.md"));
+        using MainForm form = Ui.Start(Ui.MarkdownFiles("a.md", "b.md", "c.md"));
         TabStripController tabStrip = Ui.Field<TabStripController>(form, "tabStrip");
 
         Ui.Field<Action<int, int>>(tabStrip, "DragFinished")(0, 2);

@@ -8,8 +8,7 @@ public class ThemeTests
     [Fact]
     public void DarkModeButtonThemesTheWindowAndRerendersThePages()
     {
-        string folder = Ui.MarkdownFolder("a.md");
-        using MainForm form = Ui.Start(new[] { Path.Combine(folder, "a.md") });
+        using MainForm form = Ui.Start(Ui.MarkdownFiles("a.md"));
         DocumentTab tab = Ui.Tabs(form).Active!;
         ToolStripButton button = Ui.Field<ToolStripButton>(form, "btnDarkMode");
 

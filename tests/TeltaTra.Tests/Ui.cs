@@ -30,6 +30,13 @@ internal static class Ui
         return folder;
     }
 
+    /// <summary>The full paths of new Markdown files in a new folder, as <see cref="MarkdownFolder"/> writes them.</summary>
+    public static string[] MarkdownFiles(params string[] names)
+    {
+        string folder = MarkdownFolder(names);
+        return names.Select(n => Path.Combine(folder, n)).ToArray();
+    }
+
     /// <summary>
     /// MainForm with these files, built and shown as Program does, from no saved session unless
     /// <paramref name="keepSession"/>; returns once every tab's page has been rendered.
