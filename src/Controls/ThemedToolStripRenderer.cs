@@ -2,7 +2,8 @@ namespace TeltaTra.Controls;
 
 /// <summary>
 /// Paints the toolbar in the light or dark theme: its own BackColor with no border line, hovered,
-/// pressed and checked buttons and separators in the theme's colours, text in its ForeColor.
+/// pressed and checked buttons and separators in the theme's colours. Text keeps its item's
+/// ForeColor, which is the toolbar's unless the item sets its own (the version label).
 /// </summary>
 internal sealed class ThemedToolStripRenderer : ToolStripRenderer
 {
@@ -46,12 +47,5 @@ internal sealed class ThemedToolStripRenderer : ToolStripRenderer
         int x = e.Item.Width / 2;
         using Pen pen = new(separator);
         e.Graphics.DrawLine(pen, x, 4, x, e.Item.Height - 4);
-    }
-
-    protected override void OnRenderItemText(ToolStripItemTextRenderEventArgs e)
-    {
-        // An item that has a colour of its own (the version label) keeps it.
-        e.TextColor = e.Item.ForeColor;
-        base.OnRenderItemText(e);
     }
 }
