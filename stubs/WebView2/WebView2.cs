@@ -68,6 +68,8 @@ public class WebView2 : Control
             if (value == zoomFactor) return;
             zoomFactor = value;
             page.Font = new Font(page.Font.FontFamily, (float)(baseFontSize * value));
+            // Mono leaves the text box one line high after its font changes.
+            PerformLayout();
             ZoomFactorChanged?.Invoke(this, EventArgs.Empty);
         }
     }
