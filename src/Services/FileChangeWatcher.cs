@@ -86,8 +86,8 @@ internal sealed class FileChangeWatcher
             FileWatchLog.Write($"1 {changeType} on {fileName} ({FileWatchLog.LagSinceWrite(tab.FilePath)})");
         }
 
-        // Only a shortcut: the form can still be disposed before BeginInvoke, which the catch
-        // below covers.
+        // Only a shortcut: the form can still be disposed, or lose its handle while closing,
+        // before BeginInvoke, which the catch below covers.
         if (form.IsDisposed)
         {
             return;
@@ -128,10 +128,10 @@ internal sealed class FileChangeWatcher
                 tab.ReloadDebounceTimer.Start();
             });
         }
-        catch (ObjectDisposedException)
+        catch (InvalidOperationException)
         {
-            // `form` was disposed between the check above and here; benign
-            // race.
+            // `form` was disposed, or its handle destroyed, between the check above and here
+            // (ObjectDisposedException is one of these); benign race.
         }
     }
 

@@ -85,9 +85,9 @@ internal static class HighlightScript
         powershell: [
             ['com', '<#[\\s\\S]*?#>|' + HASH_COMMENT],
             ['str', DOUBLE_QUOTED + '|' + SINGLE_QUOTED],
+            ['lit', '\\$(?:true|false|null)\\b'],
             ['var', '\\$[\\w:]+'],
             ['kw', '\\b(?:' + POWERSHELL_KEYWORDS + ')\\b'],
-            ['lit', '\\$(?:true|false|null)\\b'],
             ['attr', '(?:^|\\s)-[A-Za-z][\\w-]*'],
             ['fn', '\\b[A-Z][a-z]+-[A-Z]\\w+\\b'],
             ['num', NUMBER]
