@@ -1165,7 +1165,7 @@ public class MainForm : Form
 
         // View states are loaded before any tab opens, since CreateTabForFile reads them when the
         // tab is created.
-        foreach (System.Collections.Generic.KeyValuePair<string, DocumentViewState> view in state.DocumentViews)
+        foreach (KeyValuePair<string, DocumentViewState> view in state.DocumentViews)
         {
             documentViews[view.Key] = view.Value;
         }

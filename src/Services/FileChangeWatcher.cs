@@ -15,17 +15,17 @@ files), which would otherwise prompt more than once for a single save. */
 internal sealed class FileChangeWatcher
 {
     private readonly Form form;
-    private readonly Action<TeltaTra.Models.DocumentTab> reloadTabContent;
-    private readonly Func<TeltaTra.Models.DocumentTab, bool> isTabOpen;
-    private readonly Func<TeltaTra.Models.DocumentTab, bool> isTabActive;
-    private readonly Action<TeltaTra.Models.DocumentTab> markTabChanged;
+    private readonly Action<DocumentTab> reloadTabContent;
+    private readonly Func<DocumentTab, bool> isTabOpen;
+    private readonly Func<DocumentTab, bool> isTabActive;
+    private readonly Action<DocumentTab> markTabChanged;
 
     internal FileChangeWatcher(
         Form form,
-        Action<TeltaTra.Models.DocumentTab> reloadTabContent,
-        Func<TeltaTra.Models.DocumentTab, bool> isTabOpen,
-        Func<TeltaTra.Models.DocumentTab, bool> isTabActive,
-        Action<TeltaTra.Models.DocumentTab> markTabChanged)
+        Action<DocumentTab> reloadTabContent,
+        Func<DocumentTab, bool> isTabOpen,
+        Func<DocumentTab, bool> isTabActive,
+        Action<DocumentTab> markTabChanged)
     {
         this.form = form;
         this.reloadTabContent = reloadTabContent;
@@ -34,7 +34,7 @@ internal sealed class FileChangeWatcher
         this.markTabChanged = markTabChanged;
     }
 
-    internal void StartWatching(TeltaTra.Models.DocumentTab tab)
+    internal void StartWatching(DocumentTab tab)
     {
         // A path with no directory part, or whose folder is gone, gets no watcher, so that tab
         // never offers a reload.
@@ -78,7 +78,7 @@ internal sealed class FileChangeWatcher
     /// Runs on a thread-pool thread, so it only logs here and hands everything else to the UI
     /// thread.
     /// </summary>
-    private void OnFileChangedOnDisk(TeltaTra.Models.DocumentTab tab, string changeType)
+    private void OnFileChangedOnDisk(DocumentTab tab, string changeType)
     {
         string fileName = Path.GetFileName(tab.FilePath);
         if (FileWatchLog.Enabled)
@@ -135,7 +135,7 @@ internal sealed class FileChangeWatcher
         }
     }
 
-    private void PromptReloadIfChanged(TeltaTra.Models.DocumentTab tab)
+    private void PromptReloadIfChanged(DocumentTab tab)
     {
         string fileName = Path.GetFileName(tab.FilePath);
         FileWatchLog.Write(
@@ -173,7 +173,7 @@ internal sealed class FileChangeWatcher
         Prompt(tab);
     }
 
-    internal void PromptForPendingChange(TeltaTra.Models.DocumentTab tab)
+    internal void PromptForPendingChange(DocumentTab tab)
     {
         if (tab == null || !tab.HasPendingChange || tab.ReloadPromptShowing)
         {
@@ -192,7 +192,7 @@ internal sealed class FileChangeWatcher
         Prompt(tab);
     }
 
-    private void Prompt(TeltaTra.Models.DocumentTab tab)
+    private void Prompt(DocumentTab tab)
     {
         // Set before showing: callbacks and timer ticks can run during the dialog and must see it
         // as open.

@@ -41,7 +41,7 @@ internal sealed class FullScreenController
         this.tabStrip = tabStrip;
     }
 
-    internal void Toggle(TeltaTra.Models.DocumentTab? activeTab)
+    internal void Toggle(DocumentTab? activeTab)
     {
         if (!IsFullScreen)
         {
@@ -54,7 +54,7 @@ internal sealed class FullScreenController
         }
     }
 
-    private void EnterFullScreen(TeltaTra.Models.DocumentTab tab)
+    private void EnterFullScreen(DocumentTab tab)
     {
         preFullScreenBorderStyle = form.FormBorderStyle;
         preFullScreenWindowState = form.WindowState;
